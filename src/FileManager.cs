@@ -16,6 +16,7 @@ namespace Pal5Q_MOD {
             // The whole source is held in memory, and only this copy is changed; the source file
             // itself is only read.
             InputMemory = new MemoryStream(File.ReadAllBytes(inputMemoryFile));
+            ValidateMD5(xDocument.Element(XName.Get("md5")).Value);
             OutputPath = xDocument.Element(XName.Get("dest")).Value;
 
             // Maps go first because "map:" types in rows look them up, and data rows go before ref

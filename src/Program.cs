@@ -6,8 +6,13 @@ namespace Pal5Q_MOD {
             try {
                 Console.WriteLine("Reading config...");
                 FileManager.ParseConfig();
-                Console.WriteLine("Applying modification...");
-                FileManager.ModifyFile();
+                if (args.Length > 0 && args[0] == "validate") {
+                    Console.WriteLine("Validating...");
+                    FileManager.Validate();
+                } else {
+                    Console.WriteLine("Applying modification...");
+                    FileManager.ModifyFile();
+                }
                 Console.WriteLine("Finished.");
             } catch (Exception e) {
                 // Any error from reading the config or writing the file ends up here; the console
