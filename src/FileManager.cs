@@ -11,7 +11,10 @@ namespace Pal5Q_MOD {
         public static void ParseConfig() {
             // The config is decoded as GB2312, and the Chinese attribute names matched in Row must
             // come through this decoding intact.
-            var xDocument = XElement.Load(new StreamReader(ConfigPath, System.Text.Encoding.GetEncoding("GB2312")));
+            XElement xDocument;
+            using (var reader = new StreamReader(ConfigPath, System.Text.Encoding.GetEncoding("GB2312"))) {
+                xDocument = XElement.Load(reader);
+            }
             var inputMemoryFile = xDocument.Element(XName.Get("source")).Value;
             // The whole source is held in memory, and only this copy is changed; the source file
             // itself is only read.
@@ -72,7 +75,7 @@ namespace Pal5Q_MOD {
                     }
                 }
 
-                using(var outstream = File.OpenWrite(OutputPath)) {
+                using(var outstream = File.Create(OutputPath)) {
                     // WriteTo copies the whole buffer whatever the current position is.
                     InputMemory.WriteTo(outstream);
                 }
