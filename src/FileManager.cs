@@ -11,26 +11,26 @@ namespace Pal5Q_MOD {
         public static void ParseConfig() {
             // The config is decoded as GB2312, and the Chinese attribute names matched in Row must
             // come through this decoding intact.
-            XElement xDocument;
+            XElement config;
             using (var reader = new StreamReader(ConfigPath, System.Text.Encoding.GetEncoding("GB2312"))) {
-                xDocument = XElement.Load(reader);
+                config = XElement.Load(reader);
             }
-            var inputMemoryFile = xDocument.Element(XName.Get("source")).Value;
+            var sourcePath = config.Element(XName.Get("source")).Value;
             // The whole source is held in memory, and only this copy is changed; the source file
             // itself is only read.
-            InputMemory = new MemoryStream(File.ReadAllBytes(inputMemoryFile));
-            ValidateMD5(xDocument.Element(XName.Get("md5")).Value);
-            OutputPath = xDocument.Element(XName.Get("dest")).Value;
+            InputMemory = new MemoryStream(File.ReadAllBytes(sourcePath));
+            ValidateMD5(config.Element(XName.Get("md5")).Value);
+            OutputPath = config.Element(XName.Get("dest")).Value;
 
             // Maps go first because "map:" types in rows look them up, and data rows go before ref
             // rows because a refid must already be in Row.Rows.
-            foreach (var e in xDocument.Elements(XName.Get("map"))) {
+            foreach (var e in config.Elements(XName.Get("map"))) {
                 new Map(e);
             }
-            foreach (var e in xDocument.Element(XName.Get("data")).Elements()) {
+            foreach (var e in config.Element(XName.Get("data")).Elements()) {
                 new Row(e);
             }
-            foreach (var e in xDocument.Element(XName.Get("ref")).Elements()) {
+            foreach (var e in config.Element(XName.Get("ref")).Elements()) {
                 new Row(e);
             }
         }

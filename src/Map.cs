@@ -14,7 +14,7 @@ namespace Pal5Q_MOD {
 
         public Map(XElement element) {
             foreach (var e in element.Elements()) {
-                string value0 = null, value1 = null;
+                string key = null, value = null;
                 foreach (var attr in e.Attributes()) {
                     switch (attr.Name.LocalName) {
                         case "type":
@@ -23,17 +23,17 @@ namespace Pal5Q_MOD {
                             Type = attr.Value;
                             break;
                         case "key":
-                            value0 = attr.Value;
+                            key = attr.Value;
                             break;
                         case "value":
-                            value1 = attr.Value;
+                            value = attr.Value;
                             break;
                     }
                 }
                 try {
-                    var v = ParseStringToValue(value1, ref Type);
+                    var v = ParseStringToValue(value, ref Type);
                     // A null or duplicate key throws here, and the entry is reported and skipped.
-                    _Map.Add(value0, v);
+                    _Map.Add(key, v);
                 } catch (Exception ex)
                 {
                     Console.Write("Failed to parse map at row: " + e.ToString());
@@ -45,25 +45,25 @@ namespace Pal5Q_MOD {
         }
         public static object ParseStringToValue(string str, ref string Type) {
             // With base 16, Convert accepts the prefix, so "0x1F" gives 31; float and double
-            // ignore base0.
-            var base0 = str.StartsWith("0x") || str.StartsWith("0X") ? 16 : 10;
+            // ignore numberBase.
+            var numberBase = str.StartsWith("0x") || str.StartsWith("0X") ? 16 : 10;
             switch (Type) {
                 case "byte":
-                    return Convert.ToByte(str, base0);
+                    return Convert.ToByte(str, numberBase);
                 case "sbyte":
-                    return Convert.ToSByte(str, base0);
+                    return Convert.ToSByte(str, numberBase);
                 case "bytes":
                     return Convert.FromBase64String(str);
                 case "int":
-                    return Convert.ToInt32(str, base0);
+                    return Convert.ToInt32(str, numberBase);
                 case "uint":
-                    return Convert.ToUInt32(str, base0);
+                    return Convert.ToUInt32(str, numberBase);
                 case "float":
                     return Convert.ToSingle(str);
                 case "double":
                     return Convert.ToDouble(str);
                 case "long":
-                    return Convert.ToInt64(str, base0);
+                    return Convert.ToInt64(str, numberBase);
                 default:
                     // "map:2" looks up the value for str in map "2" and replaces Type with that
                     // map's type, so the map must already be loaded.

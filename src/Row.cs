@@ -30,8 +30,8 @@ namespace Pal5Q_MOD {
                         Open = isRef ? refRow.Open : attr.Value == "1";
                         break;
                     case "偏移":
-                        var defaulttype = "long";
-                        Offset = isRef ? refRow.Offset : (long)Map.ParseStringToValue(attr.Value, ref defaulttype);
+                        var offsetType = "long";
+                        Offset = isRef ? refRow.Offset : (long)Map.ParseStringToValue(attr.Value, ref offsetType);
                         break;
                     case "类型":
                         Type = isRef ? refRow.Type : attr.Value;
