@@ -114,7 +114,7 @@ namespace Pal5Q_MOD {
                     }
                 }
                 Console.WriteLine("All File Offsets Validated.");
-                foreach (var map in Map.Maps["2"]._Map) {
+                foreach (var map in Map.Maps["2"].Entries) {
                     // Map values must be boxed uint; each one is reduced by 0x400000 before
                     // seeking, so 0x401234 reads at 0x1234.
                     InputMemory.Seek((uint)map.Value - 0x400000U, SeekOrigin.Begin);
@@ -122,7 +122,7 @@ namespace Pal5Q_MOD {
                         Console.WriteLine("Not match at double: " + map.Key);
                     }
                 }
-                foreach (var map in Map.Maps["3"]._Map) {
+                foreach (var map in Map.Maps["3"].Entries) {
                     InputMemory.Seek((uint)map.Value - 0x400000U, SeekOrigin.Begin);
                     if (Math.Abs(reader.ReadSingle() - float.Parse(map.Key)) > 1E-3f) {
                         Console.WriteLine("Not match at float: " + map.Key);

@@ -10,7 +10,7 @@ namespace Pal5Q_MOD {
     class Map {
         public static Dictionary<string, Map> Maps = new Dictionary<string, Map>();
         public string Type;
-        public Dictionary<string, object> _Map = new Dictionary<string, object>();
+        public Dictionary<string, object> Entries = new Dictionary<string, object>();
 
         public Map(XElement element) {
             foreach (var e in element.Elements()) {
@@ -33,7 +33,7 @@ namespace Pal5Q_MOD {
                 try {
                     var v = ParseStringToValue(value, ref Type);
                     // A null or duplicate key throws here, and the entry is reported and skipped.
-                    _Map.Add(key, v);
+                    Entries.Add(key, v);
                 } catch (Exception ex)
                 {
                     Console.Write("Failed to parse map at row: " + e.ToString());
@@ -70,7 +70,7 @@ namespace Pal5Q_MOD {
                     if (Type.StartsWith("map:")) {
                         var map = Maps[Type.Substring(4)];
                         Type = map.Type;
-                        return map._Map[str];
+                        return map.Entries[str];
                     }
                     throw new Exception("Type Unkown");
             }
