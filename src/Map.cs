@@ -31,9 +31,8 @@ namespace Pal5Q_MOD {
                     }
                 }
                 try {
-                    var v = ParseStringToValue(value, ref Type);
                     // A null or duplicate key throws here, and the entry is reported and skipped.
-                    Entries.Add(key, v);
+                    Entries.Add(key, ParseStringToValue(value, ref Type));
                 } catch (Exception ex)
                 {
                     Console.Write("Failed to parse map at row: " + e.ToString());
